@@ -1,0 +1,10 @@
+namespace CyvaVikForwardProxy.LogFileHandling
+{
+    /// <summary>
+    /// Registers the application's own log files.
+    /// </summary>
+    public interface IAppLogFilesRegistrator
+    {
+        void RegisterAppLogFiles();
+    }
+}
