@@ -110,6 +110,9 @@ namespace FPBootstrapper.ViewModel
             {
                 isBusy = value;
                 RaisePropertyChanged(nameof(IsBusy));
+                // The install command's can-execute reads IsBusy. Burn's engine thread sets it too,
+                // so the command is refreshed through the dispatcher.
+                Application.Current.Dispatcher.InvokeAsync(() => InstallOrUninstallCommand.RaiseCanExecuteChanged());
             }
         }
 
@@ -291,10 +294,18 @@ namespace FPBootstrapper.ViewModel
         private void OnPlanComplete(object sender, PlanCompleteEventArgs e)
         {
             // A non-negative HRESULT means success. Apply starts straight after planning with no
-            // further prompt.
+            // further prompt. A failed plan clears IsBusy, so the user can try again.
             if (e.Status >= 0)
             {
                 Bootstrapper.Engine.Apply(IntPtr.Zero);
+            }
+            else
+            {
+                IsBusy = false;
+                Application.Current.Dispatcher.InvokeAsync(() =>
+                {
+                    System.Windows.MessageBox.Show("Operation Failed!", "Confirmation", MessageBoxButton.OK, MessageBoxImage.Error);
+                });
             }
         }
     }

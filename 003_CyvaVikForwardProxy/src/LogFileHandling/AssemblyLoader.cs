@@ -30,11 +30,10 @@ namespace CyvaVikForwardProxy.LogFileHandling
                 return null;
             }
 
-            // Searches every version subfolder and takes the path that sorts last as text, which
-            // picks the highest version only when the folder names compare that way.
+            // Searches every version subfolder and takes the file with the highest assembly version.
             var assemblyFile = Directory
                 .EnumerateFileSystemEntries(assemblyFolder, $"{assemblyName}.dll", SearchOption.AllDirectories)
-                .OrderByDescending(e => e)
+                .OrderByDescending(e => AssemblyName.GetAssemblyName(e).Version)
                 .FirstOrDefault();
 
             if (string.IsNullOrWhiteSpace(assemblyFile) || !File.Exists(assemblyFile))
