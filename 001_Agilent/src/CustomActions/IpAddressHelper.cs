@@ -22,7 +22,7 @@ namespace CustomActions
 			// Get all privat IP addresses
 			//
 			var networks = new List<UnicastIPAddressInformation>();
-			var networksNoDefaultGateway = new List<UnicastIPAddressInformation>();
+			var networksWithDefaultGateway = new List<UnicastIPAddressInformation>();
 			foreach (var ni in NetworkInterface.GetAllNetworkInterfaces())
 			{
 				// Only wired Ethernet adapters are considered, and Bluetooth adapters reporting as
@@ -46,7 +46,7 @@ namespace CustomActions
 							}
 							else
 							{
-								networksNoDefaultGateway.Add(address);
+								networksWithDefaultGateway.Add(address);
 							}
 						}
 					}
@@ -59,10 +59,6 @@ namespace CustomActions
 			//
 			var xmlDataDir = Environment.ExpandEnvironmentVariables("%PROGRAMDATA%\\ChromatographySystem");
 			var instrumentAdresses = new List<string>();
-
-
-			var ipAdresses = new List<string>();
-			
 
 			if (Directory.Exists(xmlDataDir))
 			{
@@ -101,7 +97,7 @@ namespace CustomActions
 
             // Duplicates across files are dropped and the list is sorted as strings, so the first
             // instrument to match decides the result in ordinal text order.
-            ipAdresses = instrumentAdresses.Distinct().ToList();
+            var ipAdresses = instrumentAdresses.Distinct().ToList();
             ipAdresses.Sort();
 
             if (ipAdresses.Count > 0)
@@ -153,15 +149,15 @@ namespace CustomActions
 					{
                         // A malformed address in a config file throws FormatException, which the
                         // calling custom action turns into Failure.
-                        var ipAddressInt = IPAddress.Parse(ip);
+                        var instrumentAddress = IPAddress.Parse(ip);
                         // Iterate through all private IP's until a match was found
                         foreach (var network in networks)
 						{
-							info += $"***** Matching instrument IP address {ipAddressInt} against private network: {network.Address}/{network.IPv4Mask}{LB}";
+							info += $"***** Matching instrument IP address {instrumentAddress} against private network: {network.Address}/{network.IPv4Mask}{LB}";
 
 							// The first instrument address that falls inside any private subnet
 							// decides the interface.
-							if (IsInNetwork(network, ipAddressInt))
+							if (IsInNetwork(network, instrumentAddress))
 							{
 								Console.Out.WriteLine();
 								info += $"************* Interface with IP {network.Address} will be used, instrument with IP {ip} is in this network.{LB}";
@@ -215,17 +211,17 @@ namespace CustomActions
 		{
 			
 			byte[] ipBytes = ipAddress.GetAddressBytes();
-			byte[] maskedAddressBytes = unicastInfo.Address.GetAddressBytes();
+			byte[] interfaceAddressBytes = unicastInfo.Address.GetAddressBytes();
 			byte[] subnetMaskBytes = unicastInfo.IPv4Mask.GetAddressBytes();
 
-			if (ipBytes.Length != maskedAddressBytes.Length || ipBytes.Length != subnetMaskBytes.Length)
+			if (ipBytes.Length != interfaceAddressBytes.Length || ipBytes.Length != subnetMaskBytes.Length)
 			{
 				throw new ArgumentException("IP address lengths do not match.");
 			}
 
 			for (int i = 0; i < ipBytes.Length; i++)
 			{
-				if ((ipBytes[i] & subnetMaskBytes[i]) != (maskedAddressBytes[i] & subnetMaskBytes[i]))
+				if ((ipBytes[i] & subnetMaskBytes[i]) != (interfaceAddressBytes[i] & subnetMaskBytes[i]))
 				{
 					return false;
 				}
