@@ -6,8 +6,6 @@ using System.IO;
 using System.Windows;
 using System.Windows.Threading;
 using Microsoft.Win32;
-using System.Linq;
-using System.Collections.Generic;
 
 namespace FPBootstrapper
 {
@@ -40,7 +38,7 @@ namespace FPBootstrapper
                     Engine.Log(LogLevel.Standard, $"Created log directory: {constants.InstallLogFilePath}");
                 }
                 string destinationPath = Path.Combine(constants.InstallLogFilePath, Path.GetFileName(sourcePath));
-                System.IO.File.Copy(sourcePath, destinationPath, true);
+                File.Copy(sourcePath, destinationPath, true);
             }
             catch (Exception ex)
             {
@@ -83,7 +81,6 @@ namespace FPBootstrapper
                 {
                     if (key != null)
                     {
-                        var versionList = new List<Version> { };
                         var versionString = key.GetValue("Version") as string;
                         // The key's own Version value wins. Subkeys are checked only when it is
                         // missing or empty, and the first subkey with a value is returned in
@@ -107,7 +104,7 @@ namespace FPBootstrapper
                             }
                         }
                         // Reached only when neither the key nor any subkey has a Version value.
-                        return versionList.OrderByDescending(v => v).FirstOrDefault();
+                        return null;
                     }
                 }
             }
@@ -215,9 +212,8 @@ namespace FPBootstrapper
                         {
                             Engine.Detect(IntPtr.Zero);
                         }
-                        catch (Win32Exception nativeErrorCode)
+                        catch (Win32Exception)
                         {
-                            int errorCode = nativeErrorCode.NativeErrorCode;
                         }
                         break;
                 }

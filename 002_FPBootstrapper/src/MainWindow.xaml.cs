@@ -1,4 +1,3 @@
-using System.CodeDom.Compiler;
 using System.Diagnostics;
 using System.IO;
 using System.Windows;

@@ -14,7 +14,7 @@ namespace FPBootstrapper.Converters
         {
             if ((bool)value)
             {
-                return (bool)value ? Visibility.Visible : Visibility.Collapsed;
+                return Visibility.Visible;
             }
             return Visibility.Collapsed;
         }

@@ -57,13 +57,11 @@ namespace FPBootstrapper.ViewModel
                 // IsInstalled comes from detection, so it fixes the verb for the whole run.
                 if (IsInstalled)
                 {
-                    var operation = "Uninstalling";
-                    PackageDetails += $"{operation}: {args.PackageId}, Progress: {args.OverallPercentage}%\n";
+                    PackageDetails += $"Uninstalling: {args.PackageId}, Progress: {args.OverallPercentage}%\n";
                 }
                 else
                 {
-                    var operation = "Installing";
-                    PackageDetails += $"{operation}: {args.PackageId}, Progress: {args.OverallPercentage}%\n";
+                    PackageDetails += $"Installing: {args.PackageId}, Progress: {args.OverallPercentage}%\n";
                 }
                 executeProgress = args.OverallPercentage;
                 Progress = (cacheProgress + executeProgress) / 2;
@@ -276,10 +274,7 @@ namespace FPBootstrapper.ViewModel
         /// </summary>
         private void OnDetectPackageComplete(object sender, DetectPackageCompleteEventArgs e)
         {
-            var packageName = "CyvaVik_Forward_Proxy";
-            var packageState = PackageState.Present;
-
-            if (e.PackageId == packageName && e.State == packageState)
+            if (e.PackageId == "CyvaVik_Forward_Proxy" && e.State == PackageState.Present)
             {
                 PackageDetails += $"Detected Package: {e.PackageId}, State: {e.State}\n";
                 IsInstalled = true;
