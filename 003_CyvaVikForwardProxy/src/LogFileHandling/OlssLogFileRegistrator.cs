@@ -87,7 +87,7 @@ namespace CyvaVikForwardProxy.LogFileHandling
 
             if (writerType == null)
             {
-                var errorMsg = $"OlssLogFileRegistrator - type 'FileWriter' not found in assembly 'Agilent.CyvaVik.Diagnostics'";
+                var errorMsg = $"OlssLogFileRegistrator - type 'FileWriter' not found in assembly '{DiagnosticsAssemblyName}'";
                 _logger.Error(errorMsg);
                 throw new Exception(errorMsg);
             }

@@ -33,7 +33,7 @@ public class InternalLatencyMonitor : IForwarderTelemetryConsumer, IHttpTelemetr
         {
             // A start at 10.000s and headers stopping at 10.250s record 250.
             var latency = (timestamp - info.StartTimestamp).TotalMilliseconds;
-            Meters.Latency.Record(latency);
+            Meters.Latency!.Record(latency);
         }
     }
 }
